@@ -564,29 +564,28 @@ namespace telvoNia
             // Data Source=foo.db
             else if (sval.IndexOf(".db") != -1 && sval.IndexOf(".db") == (sval.Length - 3))
             {
-                // The offset of 12 skips "DataSource=" plus one more character. For
-                // "DataSource=foo.db" this gives "oo", so the first character of the name is lost.
-                sval = sval.Substring(sval.IndexOf("DataSource=") + 12);
+                // The offset of 11 skips "DataSource=", so "DataSource=foo.db" gives "foo".
+                sval = sval.Substring(sval.IndexOf("DataSource=") + 11);
                 formdsn = sval.Substring(0, sval.IndexOf(".db"));
             }
 
             // Data Source=foo.db3
             else if (sval.IndexOf(".db3") != -1 && sval.IndexOf(".db3") == (sval.Length - 4))
             {
-                sval = sval.Substring(sval.IndexOf("DataSource=") + 12);
+                sval = sval.Substring(sval.IndexOf("DataSource=") + 11);
                 formdsn = sval.Substring(0, sval.IndexOf(".db"));
             }
 
             // Data Source=foo.sqlite
             else if (sval.IndexOf(".sqlite") != -1 && sval.IndexOf(".sqlite") == (sval.Length - 7))
             {
-                sval = sval.Substring(sval.IndexOf("DataSource=") + 12);
+                sval = sval.Substring(sval.IndexOf("DataSource=") + 11);
                 formdsn = sval.Substring(0, sval.IndexOf(".sqlite"));
             }
             // Data Source=foo.sqlite3
             else if (sval.IndexOf(".sqlite3") != -1 && sval.IndexOf(".sqlite3") == (sval.Length - 8))
             {
-                sval = sval.Substring(sval.IndexOf("DataSource=") + 12);
+                sval = sval.Substring(sval.IndexOf("DataSource=") + 11);
                 formdsn = sval.Substring(0, sval.IndexOf(".sqlite"));
             }
             // Data Source=:memory:;Version=3;
