@@ -23,7 +23,7 @@ namespace telvoNia.Tests
         [ModuleInitializer]
         internal static void WriteConfiguration()
         {
-            string root = Path.Combine(Path.GetTempPath(), "telvoNia-agent-" + Environment.ProcessId) + "/";
+            string root = Path.Combine(Path.GetTempPath(), "telvoNia-agent") + "/";
             Directory.CreateDirectory(root + "agent/config");
             File.WriteAllText(root + "agent/config/selraBexServer.ini",
                 "METHOD_STACK_DEPTH=" + MethodStackDepth + "\nDB_STACK_DEPTH=" + DbStackDepth + "\n");
@@ -45,11 +45,11 @@ namespace telvoNia.Tests
 
         public static string[][] Calls(this string[][] lines, string name) => lines.Where(l => l[0] == name).ToArray();
 
-        public static DefaultHttpContext Request(string path = "/home", string host = "shop:8080")
+        public static DefaultHttpContext Request(string path = "/home")
         {
             var c = new DefaultHttpContext();
             c.Request.Scheme = "http";
-            c.Request.Host = new HostString(host);
+            c.Request.Host = new HostString("shop:8080");
             c.Request.Path = path;
             c.Request.Method = "GET";
             c.Response.Body = new MemoryStream();
@@ -66,6 +66,16 @@ namespace telvoNia.Tests
 
         /// <summary>Ends the request's transaction, as the profiler does when it ends.</summary>
         public static void End(HttpContext c) => DotNetCoreProfiler.CMpr(c, 0);
+
+        /// <summary>Runs the hooks inside a request's trace and returns the calls they logged.</summary>
+        public static string[][] Traced(Action hooks)
+        {
+            long mark = Mark();
+            var c = Begin();
+            hooks();
+            End(c);
+            return Since(mark);
+        }
 
         /// <summary>The GUID of the trace that the last Npr line in these lines reported.</summary>
         public static string Guid(string[][] lines) => lines.Calls("Npr").Last()[5];

@@ -22,5 +22,42 @@ namespace telvoNia.Tests
         {
             Assert.Equal(name, DotNetCoreProfiler.GetDataSourceName(connectionString));
         }
+
+        [Fact]
+        public void OpeningAConnectionAndRunningACommandReachTheAgent()
+        {
+            using var conn = new SqliteConnection("Data Source=:memory:");
+            var lac = Agent.Traced(() =>
+            {
+                DotNetCoreProfiler.MDELog(conn, 108);
+                conn.Open();
+                DotNetCoreProfiler.MDEELog(conn, 108);
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT $n";
+                cmd.Parameters.AddWithValue("$n", 5);
+                DotNetCoreProfiler.MDELog(cmd, 0);
+                cmd.ExecuteScalar();
+                DotNetCoreProfiler.MDEELog(cmd, 0);
+            }).Calls("lac");
+            Assert.Equal(4, lac.Length);
+            Assert.Equal(new[] { "lac", "1", " ", "Data Source=:memory:", "main", ":memory:", "1" }, lac[0]);
+            Assert.Equal(new[] { "lac", "0", "", "", "", "", "" }, lac[1]);
+            Assert.Equal(new[] { "lac", "1", " ", "SELECT $n; Parameters -$n = 5,\\n", "main", conn.DataSource, "0" }, lac[2]);
+            Assert.Equal("0", lac[3][1]);
+        }
+
+        [Fact]
+        public void CallsPastTheCapAreNotSentAndNeitherAreTheirExits()
+        {
+            var flags = Agent.Traced(() =>
+            {
+                using var conn = new SqliteConnection("Data Source=:memory:");
+                for (int i = 0; i < Agent.DbStackDepth + 1; i++)
+                    DotNetCoreProfiler.MDELog(conn, 108);
+                for (int i = 0; i < Agent.DbStackDepth + 1; i++)
+                    DotNetCoreProfiler.MDEELog(conn, 108);
+            }).Calls("lac").Select(l => l[1]);
+            Assert.Equal(new[] { "1", "1", "0", "0" }, flags);
+        }
     }
 }

@@ -42,5 +42,104 @@ namespace telvoNia.Tests
             Assert.Equal("1", a[16]);
             Assert.Equal(a[5], npr[1][5]);
         }
+
+        [Fact]
+        public void AnEGGuidHeaderIsJoinedOnlyWithFlag1()
+        {
+            long mark = Agent.Mark();
+            var ignored = Agent.Request();
+            ignored.Request.Headers["eG-GUID"] = "0a1b#~#1.4";
+            DotNetCoreProfiler.CMpr(ignored, 0);
+            Assert.Empty(Agent.Since(mark));
+
+            var joined = Agent.Request();
+            joined.Request.Headers["eG-GUID"] = "0a1b#~#1.4";
+            DotNetCoreProfiler.CMpr(joined, 1);
+            Agent.End(joined);
+            var root = Agent.Begin();
+            Agent.End(root);
+
+            var npr = Agent.Since(mark).Calls("Npr");
+            Assert.Equal(4, npr.Length);
+            Assert.Equal(("0a1b", "1.4"), (npr[0][5], npr[0][8]));
+            Assert.Equal(("0a1b", "1.4"), (npr[1][5], npr[1][8]));
+            Assert.NotEqual("0a1b", npr[2][5]);
+            Assert.Equal("1", npr[2][8]);
+        }
+
+        [Fact]
+        public void StaticAssetsAreNotTraced()
+        {
+            long mark = Agent.Mark();
+            foreach (string path in new[] { "/app.js", "/site.css", "/app.js.map", "/favicon.ico" })
+                DotNetCoreProfiler.CMpr(Agent.Request(path), 1);
+            Assert.Empty(Agent.Since(mark));
+        }
+
+        [Fact]
+        public void RumHandsTheTraceToAjaxCallsInAHeaderAndToPagesInACookie()
+        {
+            var ajax = Agent.Request();
+            ajax.Request.Headers["EGRUM"] = "isAjax:true";
+            DotNetCoreProfiler.CMpr(ajax, 1);
+            Agent.End(ajax);
+            var page = Agent.Begin();
+            Agent.End(page);
+
+            Assert.Matches("^[0-9a-f-]{36}#~#1\\|\\|0$", ajax.Response.Headers["EGRUM_BTM"].ToString());
+            Assert.Equal(0, ajax.Response.Headers.SetCookie.Count);
+            Assert.StartsWith("EGRUM_BTM=", page.Response.Headers.SetCookie.ToString());
+            Assert.Equal(0, page.Response.Headers["EGRUM_BTM"].Count);
+        }
+
+        [Fact]
+        public void TheEndOfATransactionWritesTheRumScriptIntoHtmlAndClearsTheTrace()
+        {
+            File.WriteAllText("lorviVan.rum", "<script>rum()</script>");
+            try
+            {
+                long mark = Agent.Mark();
+                var text = Agent.Begin();
+                text.Response.ContentType = "text/plain";
+                Agent.End(text);
+                var html = Agent.Begin();
+                html.Response.ContentType = "text/html; charset=utf-8";
+                Agent.End(html);
+
+                var lines = Agent.Since(mark);
+                Assert.Equal(2, lines.Calls("FinT").Length);
+                Assert.Equal(0, text.Response.Body.Length);
+                Assert.Equal("<script>rum()</script>", Body(html));
+                var npr = lines.Calls("Npr");
+                Assert.Equal(npr[0][5], npr[1][5]);
+                Assert.NotEqual(npr[1][5], npr[2][5]);
+            }
+            finally
+            {
+                File.Delete("lorviVan.rum");
+            }
+        }
+
+        [Fact]
+        public void TheSiteIsNamedByTheEnvironmentWhenSet()
+        {
+            Environment.SetEnvironmentVariable("EG_DOTNETCORE_SITENAME", "shop-site");
+            try
+            {
+                long mark = Agent.Mark();
+                Agent.End(Agent.Begin());
+                Assert.Equal("shop-site", Agent.Since(mark).Calls("Npr")[0][7]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EG_DOTNETCORE_SITENAME", null);
+            }
+        }
+
+        static string Body(HttpContext c)
+        {
+            c.Response.Body.Position = 0;
+            return new StreamReader(c.Response.Body).ReadToEnd();
+        }
     }
 }
