@@ -56,10 +56,11 @@ namespace telvoNia.Tests
             return c;
         }
 
-        /// <summary>Starts a trace on this thread, as the profiler does when a request starts.</summary>
-        public static DefaultHttpContext Begin(string path = "/home")
+        /// <summary>Starts the request (a plain one by default) as the profiler does, which starts
+        /// or joins a trace on this thread.</summary>
+        public static DefaultHttpContext Begin(DefaultHttpContext c = null)
         {
-            var c = Request(path);
+            c ??= Request();
             DotNetCoreProfiler.CMpr(c, 1);
             return c;
         }

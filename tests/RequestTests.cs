@@ -19,8 +19,7 @@ namespace telvoNia.Tests
             c.Request.Headers["User-Agent"] = "curl/8";
             c.Request.Headers["Cookie"] = "sid=abc";
             c.Connection.RemoteIpAddress = System.Net.IPAddress.Parse("127.0.0.5");
-            DotNetCoreProfiler.CMpr(c, 1);
-            Agent.End(c);
+            Agent.End(Agent.Begin(c));
 
             var npr = Agent.Since(mark).Calls("Npr");
             Assert.Equal(2, npr.Length);
@@ -54,10 +53,8 @@ namespace telvoNia.Tests
 
             var joined = Agent.Request();
             joined.Request.Headers["eG-GUID"] = "0a1b#~#1.4";
-            DotNetCoreProfiler.CMpr(joined, 1);
-            Agent.End(joined);
-            var root = Agent.Begin();
-            Agent.End(root);
+            Agent.End(Agent.Begin(joined));
+            Agent.End(Agent.Begin());
 
             var npr = Agent.Since(mark).Calls("Npr");
             Assert.Equal(4, npr.Length);
@@ -72,7 +69,7 @@ namespace telvoNia.Tests
         {
             long mark = Agent.Mark();
             foreach (string path in new[] { "/app.js", "/site.css", "/app.js.map", "/favicon.ico" })
-                DotNetCoreProfiler.CMpr(Agent.Request(path), 1);
+                Agent.Begin(Agent.Request(path));
             Assert.Empty(Agent.Since(mark));
         }
 
@@ -81,8 +78,7 @@ namespace telvoNia.Tests
         {
             var ajax = Agent.Request();
             ajax.Request.Headers["EGRUM"] = "isAjax:true";
-            DotNetCoreProfiler.CMpr(ajax, 1);
-            Agent.End(ajax);
+            Agent.End(Agent.Begin(ajax));
             var page = Agent.Begin();
             Agent.End(page);
 
