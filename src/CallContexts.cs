@@ -11,12 +11,11 @@ namespace telvoNia
         static AsyncLocal<ConcurrentDictionary<string, AsyncLocal<object>>> asyncLocalState = new AsyncLocal<ConcurrentDictionary<string, AsyncLocal<object>>>();
 
         /// <summary>
-        /// Each call replaces the slot for the name with a fresh AsyncLocal, so the value is shared
-        /// by every flow that reads afterwards; a flow sees null once another thread sets the name
-        /// again.
+        /// The slot for the name is made once and kept, so each flow sees the value it set, or the
+        /// one it inherited from the flow that started it, whatever other flows set later.
         /// </summary>
         public static void SetData(string name, object data) =>
-            state.AddOrUpdate(name, new AsyncLocal<object>(), (_, __) => new AsyncLocal<object>()).Value = data;
+            state.GetOrAdd(name, (_) => new AsyncLocal<object>()).Value = data;
 
         public static object GetData(string name) =>
             state.TryGetValue(name, out AsyncLocal<object> data) ? data.Value : null;

@@ -14,7 +14,7 @@ namespace telvoNia.Tests
             Assert.Equal("a", CallContexts.GetData("plain"));
             Assert.Equal("a", await Task.Run(() => CallContexts.GetData("plain")));
             await Task.Run(() => CallContexts.SetData("plain", "b"));
-            Assert.Null(CallContexts.GetData("plain"));
+            Assert.Equal("a", CallContexts.GetData("plain"));
 
             var go = new ManualResetEventSlim();
             var earlier = Task.Run(() => { go.Wait(); return CallContexts.LogicalGetData("logical"); });
