@@ -133,10 +133,7 @@ namespace telvoNia {
 		[DllImport("lorviVan", CallingConvention = CallingConvention.Cdecl)]
 		[System.Security.SuppressUnmanagedCodeSecurity]
 		public static extern void FinTaskExec();
-		/// <summary>
-		/// Unlike the other imports, this one names the library with the ".dll" extension.
-		/// </summary>
-		[DllImport("lorviVan.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("lorviVan", CallingConvention = CallingConvention.Cdecl)]
 		[System.Security.SuppressUnmanagedCodeSecurity]
 		public static extern void Tpr(
 			[MarshalAs(UnmanagedType.LPWStr)] string dateStr,
