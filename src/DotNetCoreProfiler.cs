@@ -933,8 +933,8 @@ namespace telvoNia
         [System.Security.SecuritySafeCritical]
         public static void QTsk(int qid, object msqobj)
         {
-            // Only id 313 is handled. All configured LDAP servers are joined with " | ". The first
-            // server is read without a check, so a directory with no servers throws here.
+            // Only id 313 is handled. All configured LDAP servers are joined with " | "; a directory
+            // with no servers, as for the default server, is reported as " ".
             if (qid == 313)
             {
                 if (msqobj != null)
@@ -945,7 +945,7 @@ namespace telvoNia
                         LdapDirectoryIdentifier DirObj = (LdapDirectoryIdentifier)ldapCon.Directory;
                         if ((object)DirObj != null)
                         {
-                            string qname = DirObj.Servers[0];
+                            string qname = DirObj.Servers.FirstOrDefault();
                             for (int j = 1; j < DirObj.Servers.Count(); j++)
                             {
                                 qname += " | " + DirObj.Servers[j];

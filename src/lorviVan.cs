@@ -187,8 +187,8 @@ namespace telvoNia {
 			foreach (PropertyInfo fieldInfo in fields) {
 				PropertyInfo curField = fieldInfo;
 				if (curField != null && string.Compare(fieldInfo.Name, v) == 0) {
-					// This throws NullReferenceException if the property's value is null.
-					return curField.GetValue(obj, null).ToString();
+					// A null value gives null, as a missing property does.
+					return curField.GetValue(obj, null)?.ToString();
 				}
 			}
 			return ret;

@@ -26,6 +26,7 @@ namespace telvoNia.Tests
             DotNetCoreProfiler.rbtqC("", 4);
             DotNetCoreProfiler.actq(null, 5);
             DotNetCoreProfiler.tbcpro(new { Destination = "queue://invoices" }, 6);
+            DotNetCoreProfiler.tbcpro(new { Destination = (string)null }, 9);
             DotNetCoreProfiler.tbcpro(null, 7);
             DotNetCoreProfiler.tbcons(null, 8);
 
@@ -49,7 +50,9 @@ namespace telvoNia.Tests
             long mark = Agent.Mark();
             using var ldap = new LdapConnection(new LdapDirectoryIdentifier(new[] { "ldap1.local", "ldap2.local" }, 389, false, false));
             DotNetCoreProfiler.QTsk(313, ldap);
-            Assert.Equal(new[] { "mLServer", "ldap1.local | ldap2.local" }, Assert.Single(Agent.Since(mark)));
+            using var byDefault = new LdapConnection(new LdapDirectoryIdentifier((string)null));
+            DotNetCoreProfiler.QTsk(313, byDefault);
+            Assert.Equal(new[] { new[] { "mLServer", "ldap1.local | ldap2.local" }, new[] { "mLServer", " " } }, Agent.Since(mark));
         }
     }
 }
