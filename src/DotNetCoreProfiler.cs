@@ -1001,8 +1001,9 @@ namespace telvoNia
                 string Id = Reflector.RefStringVal(msqobj, "Id");
                 Imports.ServeTaskGUID(Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat));
 
-                // The new object goes only into the call contexts, not threadObj, so
-                // FetchThreadObj finds it through the logical context.
+                // The new object goes into threadObj, as in CMpr, so that 316 clears it, and into
+                // the call contexts.
+                threadObj = tObj;
                 CallContexts.SetData("StartTrac", tObj);
                 CallContexts.LogicalSetData("StartTrac", tObj);
             }
