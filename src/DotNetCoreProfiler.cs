@@ -1135,7 +1135,14 @@ namespace telvoNia
             if (tObj != null)
             {
                 string addr = " ";
-                tObj.TempWSNode = tObj.nodeStr + "." + tObj.nodeCount.ToString();
+                string node;
+                // Outgoing calls can run on several threads of the same request, so the node is
+                // taken and the counter raised under the lock to keep the child nodes unique.
+                lock (tObj.locknodcntObj)
+                {
+                    node = tObj.TempWSNode = tObj.nodeStr + "." + tObj.nodeCount.ToString();
+                    tObj.nodeCount++;
+                }
 
                 if (httpReqObj != null)
                 {
@@ -1147,11 +1154,10 @@ namespace telvoNia
                         {
                             addr = Req.RequestUri.AbsoluteUri;
                         }
-                        Req.Headers["eG-GUID"] = tObj.reqGUID + "#~#" + tObj.TempWSNode;
+                        Req.Headers["eG-GUID"] = tObj.reqGUID + "#~#" + node;
                     }
                 }
-                Imports.Necd(addr, "HTTP", tObj.TempWSNode , "");
-                tObj.nodeCount++;
+                Imports.Necd(addr, "HTTP", node , "");
             }
         }
 
@@ -1164,7 +1170,12 @@ namespace telvoNia
                 string addr = " ";
                 string port = " ";
                 int srlen;
-                tObj.TempWSNode = tObj.nodeStr + "." + tObj.nodeCount.ToString();
+                string node;
+                lock (tObj.locknodcntObj)
+                {
+                    node = tObj.TempWSNode = tObj.nodeStr + "." + tObj.nodeCount.ToString();
+                    tObj.nodeCount++;
+                }
 
                 if (httpReqObj != null)
                 {
@@ -1186,11 +1197,10 @@ namespace telvoNia
                     }
                     // Runs even when RequestUri is null. Adding the header again to a message that
                     // already has it gives a second value.
-                    Req.Headers.Add("eG-GUID", tObj.reqGUID + "#~#" + tObj.TempWSNode);
+                    Req.Headers.Add("eG-GUID", tObj.reqGUID + "#~#" + node);
                 }
 
-                Imports.Necd(addr, port, tObj.TempWSNode , "");
-                tObj.nodeCount++;
+                Imports.Necd(addr, port, node , "");
             }
         }
 

@@ -461,6 +461,7 @@ namespace telvoNia {
 			taskCount = 0;
 			lockObj = new object();
 			locktaskObj = new object();
+			locknodcntObj = new object();
 			tStarted = 0;
 			tCount = 0;
 		}
