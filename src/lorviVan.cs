@@ -168,30 +168,26 @@ namespace telvoNia {
 			// This throws if the property does not exist on the object's runtime type.
 			return contxtObj.GetType().GetProperty(objName).GetValue(contxtObj, null);
 		}
-		internal static object RefObjVal(object obj, string v) {
-			object ret = null;
-			PropertyInfo[] fields = obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
-			foreach (PropertyInfo fieldInfo in fields) {
-				PropertyInfo curField = fieldInfo;
+		internal static object RefObjVal(object obj, string name) {
+			PropertyInfo[] properties = obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+			foreach (PropertyInfo property in properties) {
 				// The comparison is ordinal and case-sensitive, and the first public instance
 				// property that matches is used. If no property matches, the result is null.
-				if (curField != null && string.Compare(fieldInfo.Name, v) == 0) {
-					return curField.GetValue(obj, null);
+				if (property != null && string.Compare(property.Name, name) == 0) {
+					return property.GetValue(obj, null);
 				}
 			}
-			return ret;
+			return null;
 		}
-		internal static string RefStringVal(object obj, string v) {
-			string ret = null;
-            PropertyInfo[] fields = obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
-			foreach (PropertyInfo fieldInfo in fields) {
-				PropertyInfo curField = fieldInfo;
-				if (curField != null && string.Compare(fieldInfo.Name, v) == 0) {
+		internal static string RefStringVal(object obj, string name) {
+			PropertyInfo[] properties = obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public);
+			foreach (PropertyInfo property in properties) {
+				if (property != null && string.Compare(property.Name, name) == 0) {
 					// A null value gives null, as a missing property does.
-					return curField.GetValue(obj, null)?.ToString();
+					return property.GetValue(obj, null)?.ToString();
 				}
 			}
-			return ret;
+			return null;
 		}		
 	}
 	[Serializable]
