@@ -225,9 +225,9 @@ namespace telvoNia {
 				// directly. An unset or unmatched profiler path leaves the root empty, and every
 				// setting then keeps its default.
 				string filePath = agentInstallDir + dotNetCoreServerIniPath;
-				ReadValue(filePath);
+				ReadStackDepths(filePath);
 				filePath = agentInstallDir + dotNetCoreBTMIniPath;
-				IsDataCollectorEnabled(filePath);
+				ReadEnabledFeatures(filePath);
 			}
 		}
 
@@ -292,7 +292,7 @@ namespace telvoNia {
 			return retValue;
 		}
 
-		private void IsDataCollectorEnabled(string filePath) {
+		private void ReadEnabledFeatures(string filePath) {
 			try {
 				if (!string.IsNullOrEmpty(filePath)) {
 					string[] lines = System.IO.File.ReadAllLines(filePath);
@@ -322,7 +322,7 @@ namespace telvoNia {
 
 		}
 
-		private void ReadValue(string filePath) {
+		private void ReadStackDepths(string filePath) {
 			try {
 				if (!string.IsNullOrEmpty(filePath)) {
 					string[] lines = System.IO.File.ReadAllLines(filePath);
@@ -347,15 +347,15 @@ namespace telvoNia {
 	}
 	[Serializable]
 	public static class sites {
-		private static string s = string.Empty;
+		private static string siteName = string.Empty;
 		/// <summary>
 		/// This is one static value shared by the whole process, and the last call wins.
 		/// </summary>
 		public static void setsitename(string sname) {
-			s = sname;
+			siteName = sname;
 		}
 		public static string getsites() {
-			return s;
+			return siteName;
 		}
 	}
 	[Serializable]
