@@ -106,15 +106,15 @@ namespace telvoNia
             {
                 if (cType == 226)
                 {
-                    CELog((UIntPtr)functionID, (UIntPtr)(ulong)cType, tObj.maxFuncLimit, ref tObj.funcLimit, ref tObj.isFuncUnderLimit);
+                    CELog((UIntPtr)functionID, (UIntPtr)cType, tObj.maxFuncLimit, ref tObj.funcLimit, ref tObj.isFuncUnderLimit);
                 }
                 else if (cType > 299 && cType < 306)
                 {
-                    CELog((UIntPtr)functionID, (UIntPtr)(ulong)cType, tObj.maxDBLimit, ref tObj.DbCallLimit, ref tObj.isDBUnderLimit);
+                    CELog((UIntPtr)functionID, (UIntPtr)cType, tObj.maxDBLimit, ref tObj.DbCallLimit, ref tObj.isDBUnderLimit);
                 }
                 else
                 {
-                    CELog((UIntPtr)functionID, (UIntPtr)(ulong)cType, tObj.maxFuncLimit, ref tObj.cutFuncLimit, ref tObj.isCutFuncUnderLimit);
+                    CELog((UIntPtr)functionID, (UIntPtr)cType, tObj.maxFuncLimit, ref tObj.cutFuncLimit, ref tObj.isCutFuncUnderLimit);
                 }
             }
         }
@@ -194,7 +194,7 @@ namespace telvoNia
                                         string tmpval = dcmap.GetData(celtokens[3]);
                                         if (tmpval != null)
                                         {
-                                            DCStat(tmpval.ToString(), int.Parse(celtokens[0]));
+                                            DCStat(tmpval, int.Parse(celtokens[0]));
                                         }
                                     }
                                 }
@@ -203,7 +203,7 @@ namespace telvoNia
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -238,14 +238,13 @@ namespace telvoNia
             int i = 0;
             bool isEndTxn = false;
 
-            string ibuf = inpBuf;
             // The end check runs on the whole buffer before the split, so it still holds when
             // SplitStrings finds no marker.
-            if (ibuf.Contains("eGTEnd|~|") || ibuf.Contains("eGTSSF|~|"))
+            if (inpBuf.Contains("eGTEnd|~|") || inpBuf.Contains("eGTSSF|~|"))
             {
                 isEndTxn = true;
             }
-            string[] tokens = SplitStrings(ibuf);
+            string[] tokens = SplitStrings(inpBuf);
             while (i < 2 && tokens != null)
             {
                 if (tokens[i].Length > 9)
@@ -266,8 +265,7 @@ namespace telvoNia
         {
             // Returns null when the variable is not set. CMpr then keeps the name taken from the
             // Host header.
-            string sitename = Environment.GetEnvironmentVariable("EG_DOTNETCORE_SITENAME");
-            return sitename;
+            return Environment.GetEnvironmentVariable("EG_DOTNETCORE_SITENAME");
         }
 
         /// <summary>
@@ -297,10 +295,9 @@ namespace telvoNia
                     if (request != null)
                     {
                         string parentTxnGUID = "-";
-                        string reqURL = "", addnKey = "none", cookieKey = "none";
+                        string reqURL = "";
                         if (request.Scheme != null)
                         {
-                            HostString host = request.Host;
                             if (request.Path != null)
                             {
                                 reqURL = request.Scheme + "://" + request.Host.ToString() + (request.Path);
@@ -444,8 +441,7 @@ namespace telvoNia
                         string pageName = request.Path + request.QueryString;
 
 
-                        HostString hostAttr = request.Host;
-                        string appName = hostAttr.ToString();
+                        string appName = request.Host.ToString();
                         // For "host:8080" the name becomes "8080", the part after the colon. A
                         // host without a port keeps the full host.
                         string[] tokenHName = appName.Split(':');
@@ -491,7 +487,6 @@ namespace telvoNia
 
                         // An end marker from the agent means this call closes the transaction.
                         bool colDataEnd = CollectDataProc(pattern.ToString());
-                        pattern = null;
                         if (colDataEnd == true)
                         {
                             if (threadObj.RumEnabled == true)
@@ -505,7 +500,6 @@ namespace telvoNia
 
                             Imports.FinT(pattern);
                             string ff = pattern.ToString();
-                            pattern = null;
                             StringValues s = c.Response.Headers["Content-Type"];
                             // Once the Content-Type of any response on this trace includes
                             // text/html, isHtml stays set for the trace.
@@ -649,7 +643,7 @@ namespace telvoNia
                                 {
                                     sSqlRecord = sqlConn.ConnectionString;
                                 }
-                                Imports.lac((System.IntPtr)1, formdsn, sSqlRecord, sDBName, dsnval, "1");
+                                Imports.lac(1, formdsn, sSqlRecord, sDBName, dsnval, "1");
                             }
                         }
                         else
@@ -716,7 +710,7 @@ namespace telvoNia
                                 {
                                     dsnval = sqlcmd.Connection.DataSource;
                                 }
-                                Imports.lac((System.IntPtr)1, formdsn, sqlCmdText, sDBName, dsnval, SqlQueryType);
+                                Imports.lac(1, formdsn, sqlCmdText, sDBName, dsnval, SqlQueryType);
                             }
                         }
                         tObj.DbCallLimit++;
@@ -742,7 +736,7 @@ namespace telvoNia
             {
                 if (tObj.isDBUnderLimit == 1)
                 {
-                    Imports.lac((System.IntPtr)0, "", "", "", "", "");
+                    Imports.lac(0, "", "", "", "", "");
                 }
                 else
                 {
@@ -887,31 +881,29 @@ namespace telvoNia
         /// </summary>
         public static void tbcpro(object proqname, int pid)
         {
-            int prodid = pid;
             if (proqname != null)
             {
                 string qname = Reflector.RefStringVal(proqname, "Destination");
                 if (qname != null)
                 {
-                    Imports.MapQName(qname, prodid);
+                    Imports.MapQName(qname, pid);
                 }
             }
             else
             {
-                Imports.MapQName("Unknown", prodid);
+                Imports.MapQName("Unknown", pid);
             }
         }
 
         public static void tbcons(object conqname, int cid)
         {
-            int consid = cid;
             if (conqname != null)
             {
-                Imports.MapQName(conqname.ToString(), consid);
+                Imports.MapQName(conqname.ToString(), cid);
             }
             else
             {
-                Imports.MapQName("Unknown", consid);
+                Imports.MapQName("Unknown", cid);
             }
         }
 
@@ -940,10 +932,10 @@ namespace telvoNia
                 if (msqobj != null)
                 {
                     LdapConnection ldapCon = (LdapConnection)msqobj;
-                    if ((object)ldapCon != null)
+                    if (ldapCon != null)
                     {
                         LdapDirectoryIdentifier DirObj = (LdapDirectoryIdentifier)ldapCon.Directory;
-                        if ((object)DirObj != null)
+                        if (DirObj != null)
                         {
                             string qname = DirObj.Servers.FirstOrDefault();
                             for (int j = 1; j < DirObj.Servers.Count(); j++)
@@ -980,15 +972,15 @@ namespace telvoNia
                         tObj.reqGUID = "-"; tObj.nodeStr = "-";
                     }
                     string qname = Reflector.RefStringVal(msqobj, "Id");
-                    string lock_resp_id;
+                    int taskNumber;
                     // Tasks can be scheduled from several threads at the same request, so the
                     // counter is raised and read under the lock to keep the numbers unique.
                     lock (tObj.locktaskObj)
                     {
                         tObj.taskCount++;
-                        lock_resp_id = tObj.taskCount.ToString();
+                        taskNumber = tObj.taskCount;
                     }
-                    Imports.StoreTaskGUID(qname, Convert.ToInt32(lock_resp_id));
+                    Imports.StoreTaskGUID(qname, taskNumber);
                 }
             }
             else if (qid == 315)
@@ -997,7 +989,6 @@ namespace telvoNia
                 ThreadSpecific tObj = new ThreadSpecific();
 
                 // Save the thread specific data to an ID retrievable by any .NET application running on this thread
-                int currthreadID = Thread.CurrentThread.ManagedThreadId;
                 string Id = Reflector.RefStringVal(msqobj, "Id");
                 Imports.ServeTaskGUID(Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat));
 
@@ -1017,7 +1008,6 @@ namespace telvoNia
         public static void azQ(int qType, object currObj)
         {
             object locobj = Reflector.RefObjVal(currObj, "Uri");
-            int queueId = qType;
             string secLoc = "https://";
             string qname = "";
             int startIndex;
@@ -1029,7 +1019,7 @@ namespace telvoNia
                     startIndex = qname.IndexOf(secLoc, 0) + secLoc.Length;
                     qname = qname.Substring(startIndex);
                 }
-                Imports.MapQName(qname, queueId);
+                Imports.MapQName(qname, qType);
             }
             else
             {
@@ -1042,7 +1032,7 @@ namespace telvoNia
                         startIndex = qname.IndexOf(secLoc, 0) + secLoc.Length;
                         qname = qname.Substring(startIndex);
                     }
-                    Imports.MapQName(qname, queueId);
+                    Imports.MapQName(qname, qType);
                 }
             }
         }
@@ -1078,13 +1068,12 @@ namespace telvoNia
 
         public static void actq(object obj, int ProdOrCons)
         {
-            int qid = ProdOrCons;
             string queueName = " ";
             if (obj != null)
             {
                 queueName = obj.ToString();
             }
-            Imports.MapQName(queueName, qid);
+            Imports.MapQName(queueName, ProdOrCons);
         }
 
         /// <summary>
@@ -1169,7 +1158,6 @@ namespace telvoNia
             {
                 string addr = " ";
                 string port = " ";
-                int srlen;
                 string node;
                 lock (tObj.locknodcntObj)
                 {
@@ -1228,7 +1216,7 @@ namespace telvoNia
                 {
                     if (tObj.SiteName != null && tObj.SiteName != " ")
                     {
-                        Imports.DcCalRec(temp.ToString(), tObj.SiteName, (UIntPtr)funcid, fType);
+                        Imports.DcCalRec(temp, tObj.SiteName, (UIntPtr)funcid, fType);
                     }
                 }
             }
@@ -1258,7 +1246,7 @@ namespace telvoNia
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -1282,7 +1270,7 @@ namespace telvoNia
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
