@@ -782,8 +782,8 @@ namespace telvoNia
                     ExceptionDispatchInfo dispatchInfo = (ExceptionDispatchInfo)e;
                     if (dispatchInfo != null)
                     {
-                        string ss = "";
-                        string celMsg = "";
+                        string stackTrace = "";
+                        string message = "";
 
                         if (dispatchInfo.SourceException != null)
                         {
@@ -791,14 +791,14 @@ namespace telvoNia
                             // outer ones are joined to them with no separator.
                             if (dispatchInfo.SourceException.InnerException != null)
                             {
-                                ss = dispatchInfo.SourceException.InnerException.StackTrace;
-                                celMsg = dispatchInfo.SourceException.InnerException.Message;
+                                stackTrace = dispatchInfo.SourceException.InnerException.StackTrace;
+                                message = dispatchInfo.SourceException.InnerException.Message;
 
                             }
-                            ss += dispatchInfo.SourceException.StackTrace;
-                            celMsg += dispatchInfo.SourceException.Message;
+                            stackTrace += dispatchInfo.SourceException.StackTrace;
+                            message += dispatchInfo.SourceException.Message;
 
-                            Imports.Ned(dispatchInfo.SourceException.GetType().Name, celMsg, ss, tObj.reqGUID, "0");
+                            Imports.Ned(dispatchInfo.SourceException.GetType().Name, message, stackTrace, tObj.reqGUID, "0");
                         }
                     }
                 }
@@ -817,22 +817,22 @@ namespace telvoNia
             {
                 if (e != null)
                 {
-                    Exception dispatchInfo = (Exception)e;
-                    if (dispatchInfo != null)
+                    Exception exception = (Exception)e;
+                    if (exception != null)
                     {
-                        string ss = "";
-                        string celMsg = "";
+                        string stackTrace = "";
+                        string message = "";
 
-                        if (dispatchInfo.InnerException != null)
+                        if (exception.InnerException != null)
                         {
-                            ss = dispatchInfo.InnerException.StackTrace;
-                            celMsg = dispatchInfo.InnerException.Message;
+                            stackTrace = exception.InnerException.StackTrace;
+                            message = exception.InnerException.Message;
 
                         }
-                        ss += dispatchInfo.StackTrace;
-                        celMsg += dispatchInfo.Message;
+                        stackTrace += exception.StackTrace;
+                        message += exception.Message;
 
-                        Imports.Ned(dispatchInfo.GetType().Name, celMsg, ss, tObj.reqGUID, "0");
+                        Imports.Ned(exception.GetType().Name, message, stackTrace, tObj.reqGUID, "0");
                     }
                 }
                 ResetTObj();
@@ -853,23 +853,23 @@ namespace telvoNia
             {
                 if (e != null)
                 {
-                    Exception dispatchInfo = (Exception)e;
-                    if (dispatchInfo != null)
+                    Exception exception = (Exception)e;
+                    if (exception != null)
                     {
-                        string ss = "";
-                        string celMsg = "";
+                        string stackTrace = "";
+                        string message = "";
 
-                        if (dispatchInfo.InnerException != null)
+                        if (exception.InnerException != null)
                         {
-                            ss = dispatchInfo.InnerException.StackTrace;
-                            celMsg = dispatchInfo.InnerException.Message;
+                            stackTrace = exception.InnerException.StackTrace;
+                            message = exception.InnerException.Message;
 
                         }
-                        ss += dispatchInfo.StackTrace;
-                        celMsg += dispatchInfo.Message;
+                        stackTrace += exception.StackTrace;
+                        message += exception.Message;
 
 
-                        Imports.DbNed(dispatchInfo.GetType().Name, celMsg, ss, tObj.reqGUID);
+                        Imports.DbNed(exception.GetType().Name, message, stackTrace, tObj.reqGUID);
                     }
                 }
             }
@@ -1280,19 +1280,19 @@ namespace telvoNia
         {
             if (e != null)
             {
-                Exception dispatchInfo = (Exception)e;
+                Exception exception = (Exception)e;
                 String stackTrc = "";
                 String simpMsg = ex;
-                if (dispatchInfo.InnerException != null)
+                if (exception.InnerException != null)
                 {
-                    stackTrc = dispatchInfo.InnerException.StackTrace;
-                    simpMsg = simpMsg + " " + dispatchInfo.InnerException.Message;
+                    stackTrc = exception.InnerException.StackTrace;
+                    simpMsg = simpMsg + " " + exception.InnerException.Message;
 
                 }
-                stackTrc += dispatchInfo.StackTrace;
-                simpMsg = simpMsg + " " + dispatchInfo.Message;
+                stackTrc += exception.StackTrace;
+                simpMsg = simpMsg + " " + exception.Message;
 
-                Imports.Ned(dispatchInfo.GetType().Name, simpMsg, stackTrc, hObj.reqGUID , "1");
+                Imports.Ned(exception.GetType().Name, simpMsg, stackTrc, hObj.reqGUID , "1");
             }
             else
             {
