@@ -151,7 +151,7 @@ namespace telvoNia
         /// static parameterless method, and its result is reported. For dcMethod 1, field 3 is a
         /// key looked up in dcmap, which is only read once stdc or stdc1 has initialised it.
         /// </summary>
-        static void eX(string inpStr, int dcMethod)
+        static void ReportRecords(string inpStr, int dcMethod)
         {
             ThreadSpecific tObj = FetchThreadObj();
             if (tObj == null)
@@ -191,10 +191,10 @@ namespace telvoNia
                                 {
                                     if (tObj.Dcinitialize)
                                     {
-                                        string tmpval = dcmap.GetData(celtokens[3]);
-                                        if (tmpval != null)
+                                        string value = dcmap.GetData(celtokens[3]);
+                                        if (value != null)
                                         {
-                                            DCStat(tmpval, int.Parse(celtokens[0]));
+                                            DCStat(value, int.Parse(celtokens[0]));
                                         }
                                     }
                                 }
@@ -234,7 +234,7 @@ namespace telvoNia
         /// </summary>
         static bool CollectDataProc(string inpBuf)
         {
-            string l_Buf = "";
+            string records = "";
             int i = 0;
             bool isEndTxn = false;
 
@@ -249,10 +249,10 @@ namespace telvoNia
             {
                 if (tokens[i].Length > 9)
                 {
-                    l_Buf = tokens[i].Substring(9);
-                    if (l_Buf.Length > 0)
+                    records = tokens[i].Substring(9);
+                    if (records.Length > 0)
                     {
-                        eX(l_Buf, i);
+                        ReportRecords(records, i);
                     }
                 }
                 i++;
@@ -311,10 +311,10 @@ namespace telvoNia
                             return;
                         }
 
-                        string str1 = (string)request.Headers["eG-GUID"];
+                        string guidHeader = (string)request.Headers["eG-GUID"];
                         // New root trace: a fresh GUID with node "1". Outgoing calls then add
                         // ".1", ".2" and so on to this node, as done in Mhct and Mhsct.
-                        if (str1 == null && threadObj == null)
+                        if (guidHeader == null && threadObj == null)
                         {
                             // Create the Thread Specific Object and store it in CallContext so that it could be stored for each thread.
                             threadObj = new ThreadSpecific();
@@ -350,7 +350,7 @@ namespace telvoNia
                                 }
                             }
                         }
-                        else if (flag == 1 && str1 != null)
+                        else if (flag == 1 && guidHeader != null)
                         {
                             // Create the Thread Specific Object and store it in CallContext so that it could be stored for each thread.
                             threadObj = new ThreadSpecific();
@@ -453,12 +453,12 @@ namespace telvoNia
                             appName = " ";
                         }
 
-                        string secondOption = GetSiteName();
+                        string envSiteName = GetSiteName();
                         // Any non-empty site name from the environment replaces the name taken
                         // from the Host header.
-                        if (!String.IsNullOrEmpty(secondOption) || !String.IsNullOrWhiteSpace(secondOption))
+                        if (!String.IsNullOrEmpty(envSiteName) || !String.IsNullOrWhiteSpace(envSiteName))
                         {
-                            appName = secondOption;
+                            appName = envSiteName;
                         }
 
                         threadObj.SiteName = appName;
@@ -471,35 +471,35 @@ namespace telvoNia
                         // native call fills this builder with the buffer that CollectDataProc
                         // parses.
                         int StringBufferSize = 10*1024;
-                        StringBuilder pattern;
+                        StringBuilder agentBuffer;
                         if (threadObj.DcEnabled == true)
                         {
-                            pattern = new StringBuilder(StringBufferSize);
+                            agentBuffer = new StringBuilder(StringBufferSize);
                         }
                         else
                         {
-                            pattern = new StringBuilder();
+                            agentBuffer = new StringBuilder();
                         }
                         // Timestamps use the day/month/year pattern with en-US formatting in both
                         // local time and UTC, so the agent always gets the same layout whatever
                         // culture the server uses.
-                        Imports.Npr(pattern, pageName, userIP, Thread.CurrentThread.ManagedThreadId.ToString(), parentTxnGUID, threadObj.reqGUID, webPath, appName, threadObj.nodeStr, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), request.Method, c.Response.StatusCode.ToString(), headerAttrs, cookieAttrs, usrAgent, flag);
+                        Imports.Npr(agentBuffer, pageName, userIP, Thread.CurrentThread.ManagedThreadId.ToString(), parentTxnGUID, threadObj.reqGUID, webPath, appName, threadObj.nodeStr, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), request.Method, c.Response.StatusCode.ToString(), headerAttrs, cookieAttrs, usrAgent, flag);
 
                         // An end marker from the agent means this call closes the transaction.
-                        bool colDataEnd = CollectDataProc(pattern.ToString());
+                        bool colDataEnd = CollectDataProc(agentBuffer.ToString());
                         if (colDataEnd == true)
                         {
                             if (threadObj.RumEnabled == true)
                             {
-                                pattern = new StringBuilder(StringBufferSize);
+                                agentBuffer = new StringBuilder(StringBufferSize);
                             }
                             else
                             {
-                                pattern = new StringBuilder();
+                                agentBuffer = new StringBuilder();
                             }
 
-                            Imports.FinT(pattern);
-                            string ff = pattern.ToString();
+                            Imports.FinT(agentBuffer);
+                            string rumScript = agentBuffer.ToString();
                             StringValues s = c.Response.Headers["Content-Type"];
                             // Once the Content-Type of any response on this trace includes
                             // text/html, isHtml stays set for the trace.
@@ -510,9 +510,9 @@ namespace telvoNia
                             // The output is written only if real-user monitoring is on, the output
                             // is longer than 3 characters and the response is HTML. The write is
                             // not awaited.
-                            if (threadObj.RumEnabled == true && ff.Length > 3 && threadObj.isHtml == true)
+                            if (threadObj.RumEnabled == true && rumScript.Length > 3 && threadObj.isHtml == true)
                             {
-                                c.Response.WriteAsync(ff);
+                                c.Response.WriteAsync(rumScript);
                             }
                             // Clears the thread and call-context state so the next request on this
                             // thread starts a new trace.
