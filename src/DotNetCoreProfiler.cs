@@ -937,14 +937,14 @@ namespace telvoNia
                         LdapDirectoryIdentifier DirObj = (LdapDirectoryIdentifier)ldapCon.Directory;
                         if (DirObj != null)
                         {
-                            string qname = DirObj.Servers.FirstOrDefault();
+                            string servers = DirObj.Servers.FirstOrDefault();
                             for (int j = 1; j < DirObj.Servers.Count(); j++)
                             {
-                                qname += " | " + DirObj.Servers[j];
+                                servers += " | " + DirObj.Servers[j];
                             }
-                            if (qname == null)
-                                qname = " ";
-                            Imports.mLServer(qname);
+                            if (servers == null)
+                                servers = " ";
+                            Imports.mLServer(servers);
                         }
                     }
                 }
@@ -971,7 +971,7 @@ namespace telvoNia
                     {
                         tObj.reqGUID = "-"; tObj.nodeStr = "-";
                     }
-                    string qname = Reflector.RefStringVal(msqobj, "Id");
+                    string taskId = Reflector.RefStringVal(msqobj, "Id");
                     int taskNumber;
                     // Tasks can be scheduled from several threads at the same request, so the
                     // counter is raised and read under the lock to keep the numbers unique.
@@ -980,7 +980,7 @@ namespace telvoNia
                         tObj.taskCount++;
                         taskNumber = tObj.taskCount;
                     }
-                    Imports.StoreTaskGUID(qname, taskNumber);
+                    Imports.StoreTaskGUID(taskId, taskNumber);
                 }
             }
             else if (qid == 315)
@@ -989,8 +989,8 @@ namespace telvoNia
                 ThreadSpecific tObj = new ThreadSpecific();
 
                 // Save the thread specific data to an ID retrievable by any .NET application running on this thread
-                string Id = Reflector.RefStringVal(msqobj, "Id");
-                Imports.ServeTaskGUID(Id, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat));
+                string taskId = Reflector.RefStringVal(msqobj, "Id");
+                Imports.ServeTaskGUID(taskId, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat), DateTime.UtcNow.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.GetCultureInfo("en-US").DateTimeFormat));
 
                 // The new object goes into threadObj, as in CMpr, so that 316 clears it, and into
                 // the call contexts.
