@@ -25,7 +25,7 @@ namespace telvoNia {
 			[MarshalAs(UnmanagedType.LPWStr)] string commandStr,
 			[MarshalAs(UnmanagedType.LPWStr)] string dbName,
 			[MarshalAs(UnmanagedType.LPWStr)] string dbSource,
-			[MarshalAs(UnmanagedType.LPWStr)] string siteName);
+			[MarshalAs(UnmanagedType.LPWStr)] string queryType);
 		/// <summary>
 		/// The native side writes its result into the caller's StringBuilder, so the builder's
 		/// capacity must be large enough for that output.
@@ -34,8 +34,8 @@ namespace telvoNia {
 		[System.Security.SuppressUnmanagedCodeSecurity]
 		public static extern void Npr(
 			StringBuilder buffer,
-			[MarshalAs(UnmanagedType.LPWStr)] string moduleIDCur,
-			[MarshalAs(UnmanagedType.LPWStr)] string mName,
+			[MarshalAs(UnmanagedType.LPWStr)] string pageName,
+			[MarshalAs(UnmanagedType.LPWStr)] string userIP,
 			[MarshalAs(UnmanagedType.LPWStr)] string threadID,
 			[MarshalAs(UnmanagedType.LPWStr)] string sessionID,
 			[MarshalAs(UnmanagedType.LPWStr)] string reqID,

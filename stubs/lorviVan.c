@@ -149,18 +149,18 @@ void nef(uintptr_t functionID, uintptr_t fType) { LOGGED("nef", "uu", functionID
 void neef(uintptr_t functionID) { LOGGED("neef", "u", functionID); }
 
 void lac(intptr_t flag, const char16_t *connectStr, const char16_t *commandStr, const char16_t *dbName,
-	const char16_t *dbSource, const char16_t *siteName)
+	const char16_t *dbSource, const char16_t *queryType)
 {
-	LOGGED("lac", "isssss", flag, connectStr, commandStr, dbName, dbSource, siteName);
+	LOGGED("lac", "isssss", flag, connectStr, commandStr, dbName, dbSource, queryType);
 }
 
-void Npr(char *buffer, const char16_t *moduleIDCur, const char16_t *mName, const char16_t *threadID,
+void Npr(char *buffer, const char16_t *pageName, const char16_t *userIP, const char16_t *threadID,
 	const char16_t *sessionID, const char16_t *reqID, const char16_t *siteID, const char16_t *siteName,
 	const char16_t *nodeOrder, const char16_t *dateTime, const char16_t *utcdateTime, const char16_t *rType,
 	const char16_t *rCode, const char16_t *headStr, const char16_t *cookStr, const char16_t *userAgent, int flag)
 {
 	pthread_mutex_lock(&lock);
-	log_line("Npr", "sssssssssssssssd", moduleIDCur, mName, threadID, sessionID, reqID, siteID, siteName,
+	log_line("Npr", "sssssssssssssssd", pageName, userIP, threadID, sessionID, reqID, siteID, siteName,
 		nodeOrder, dateTime, utcdateTime, rType, rCode, headStr, cookStr, userAgent, flag);
 	buffer[0] = '\0';
 	if (!toggle_transaction(reqID, nodeOrder)) {
